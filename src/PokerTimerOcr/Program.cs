@@ -43,7 +43,7 @@ internal class Program
 
         FindLobbyWindow();
 
-        if (_pokerHwnd == nint.Zero)
+        if (_pokerHwnd == System.IntPtr.Zero)
         {
             // debug: list all visible window titles containing a poker site name
             var debugTitles = new System.Collections.Generic.List<string>();
@@ -64,7 +64,7 @@ internal class Program
                     debugTitles.Add(title);
                 }
                 return true;
-            }, nint.Zero);
+            }, System.IntPtr.Zero);
 
             var debugPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "PokerTimerOcr_debug.txt");
             System.IO.File.WriteAllLines(debugPath, new[] { "Window not found. Visible titles:" }.Concat(debugTitles));
@@ -211,7 +211,7 @@ internal class Program
     static void FindLobbyWindow()
     {
         // First pass: exact title matches for all poker lobbies
-        nint bestMatch = nint.Zero;
+        nint bestMatch = System.IntPtr.Zero;
         // An exact title match wins and stops enumeration (return false). Otherwise the last
         // fallback window seen in enumeration order is used. "|", "Level", "Hold" and "Omaha" keep
         // table windows out of the fallback.
@@ -243,9 +243,9 @@ internal class Program
                 bestMatch = hWnd;
             }
             return true;
-        }, nint.Zero);
+        }, System.IntPtr.Zero);
 
-        if (_pokerHwnd == nint.Zero && bestMatch != nint.Zero)
+        if (_pokerHwnd == System.IntPtr.Zero && bestMatch != System.IntPtr.Zero)
         {
             _pokerHwnd = bestMatch;
         }
