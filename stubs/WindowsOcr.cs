@@ -108,11 +108,15 @@ namespace Windows.Media.Ocr
 
         public System.Threading.Tasks.Task<OcrResult> RecognizeAsync(Windows.Graphics.Imaging.SoftwareBitmap bitmap)
         {
-            var png = new System.IO.MemoryStream();
-            bitmap.Bitmap.Save(png, System.Drawing.Imaging.ImageFormat.Png);
+            byte[] png;
+            using (var encoded = new System.IO.MemoryStream())
+            {
+                bitmap.Bitmap.Save(encoded, System.Drawing.Imaging.ImageFormat.Png);
+                png = encoded.ToArray();
+            }
             return System.Threading.Tasks.Task.Run(() =>
             {
-                var tsv = RunTesseract("stdin stdout -l " + _tesseractLanguage + " tsv", png.ToArray());
+                var tsv = RunTesseract("stdin stdout -l " + _tesseractLanguage + " tsv", png);
                 // Columns: level, page, block, par, line, word, left, top, width, height, conf, text.
                 // Level 5 rows are words; one line is one block/par/line triple.
                 var lines = tsv.Split('\n')
