@@ -5,7 +5,6 @@
  * X window id; the top-level windows are the root window's children.
  */
 #include <stdint.h>
-#include <stdlib.h>
 #include <X11/Xlib.h>
 
 typedef int (*EnumWindowsProc)(intptr_t hWnd, intptr_t lParam);
