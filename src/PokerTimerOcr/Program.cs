@@ -68,7 +68,7 @@ internal class Program
 
             var debugPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "PokerTimerOcr_debug.txt");
             System.IO.File.WriteAllLines(debugPath, new[] { "Window not found. Visible titles:" }.Concat(debugTitles));
-            MessageBoxNoWindow("Could not find the poker lobby window.\nMake sure the iPoker lobby is open (Svenska Spel, Paf.se, or Coolbet.se).\n\nDebug log: " + debugPath);
+            ShowMessage("Could not find the poker lobby window.\nMake sure the iPoker lobby is open (Svenska Spel, Paf.se, or Coolbet.se).\n\nDebug log: " + debugPath);
             return;
         }
 
@@ -86,7 +86,7 @@ internal class Program
         // The Bitmap constructor rejects zero or negative sizes, so those are stopped here.
         if (w <= 0 || h <= 0)
         {
-            MessageBoxNoWindow("Could not get the poker window size.");
+            ShowMessage("Could not get the poker window size.");
             return;
         }
 
@@ -107,13 +107,13 @@ internal class Program
         }
         catch (System.Exception ex)
         {
-            MessageBoxNoWindow("OCR failed: " + ex.Message);
+            ShowMessage("OCR failed: " + ex.Message);
             return;
         }
 
         if (results == null || results.Count == 0)
         {
-            MessageBoxNoWindow("No tournament rows were detected. Try a clearer view of the lobby.");
+            ShowMessage("No tournament rows were detected. Try a clearer view of the lobby.");
             return;
         }
 
@@ -649,7 +649,7 @@ internal class Program
         catch { }
     }
 
-    static void MessageBoxNoWindow(string message)
+    static void ShowMessage(string message)
     {
         // Messages go to the console only; no dialog is shown.
         System.Console.WriteLine(message);
