@@ -335,163 +335,161 @@ internal class Program
         debugLines.Add("--- ROW BUCKETS ---");
         foreach (var row in rows)
         {
-            {
-                // Words in the row are ordered left to right. Name building and the duration words
-                // both rely on this order.
-                row.words.Sort((a, b) => a.x.CompareTo(b.x));
-                string rowText = string.Join(" ", row.words.Select(w => w.text));
-                debugLines.Add($"  y={row.midY:F0}: {rowText}");
+            // Words in the row are ordered left to right. Name building and the duration words
+            // both rely on this order.
+            row.words.Sort((a, b) => a.x.CompareTo(b.x));
+            string rowText = string.Join(" ", row.words.Select(w => w.text));
+            debugLines.Add($"  y={row.midY:F0}: {rowText}");
 
-                // On a value tuple, FirstOrDefault returns (0, null) when nothing matches, so a
-                // null text means the row has no euro word.
-                bool hasEuro = row.words.FirstOrDefault(w => w.text.StartsWith("€")).text != null;
-                if (hasEuro)
+            // On a value tuple, FirstOrDefault returns (0, null) when nothing matches, so a
+            // null text means the row has no euro word.
+            bool hasEuro = row.words.FirstOrDefault(w => w.text.StartsWith("€")).text != null;
+            if (hasEuro)
+            {
+                // Reconstruct name starting at the first Euro buy-in word,
+                // collecting words until 'NLH'/'PLO'/'aaoo', another buy-in or a number.
+                var nameWords = new System.Collections.Generic.List<string>();
+                bool foundStart = false;
+                
+                foreach (var w in row.words)
                 {
-                    // Reconstruct name starting at the first Euro buy-in word,
-                    // collecting words until 'NLH'/'PLO'/'aaoo', another buy-in or a number.
-                    var nameWords = new System.Collections.Generic.List<string>();
-                    bool foundStart = false;
-                    
-                    foreach (var w in row.words)
+                    // The name starts at the first euro word, and a later euro word ends it. A
+                    // bare integer ends the name only once it has two or more words. For
+                    // example, "€5 Turbo 6 NLH" gives "€5 Turbo", while "€5 6 Max NLH" gives
+                    // "€5 6 Max".
+                    if (w.text.StartsWith("€") && !foundStart)
                     {
-                        // The name starts at the first euro word, and a later euro word ends it. A
-                        // bare integer ends the name only once it has two or more words. For
-                        // example, "€5 Turbo 6 NLH" gives "€5 Turbo", while "€5 6 Max NLH" gives
-                        // "€5 6 Max".
-                        if (w.text.StartsWith("€") && !foundStart)
+                        foundStart = true;
+                        nameWords.Add(w.text);
+                    }
+                    else if (foundStart)
+                    {
+                        // After name started — stop at buy-in marker or stop words
+                        if (System.Text.RegularExpressions.Regex.IsMatch(w.text, @"^(NLH|PLO|aaoo)$", System.Text.RegularExpressions.RegexOptions.IgnoreCase) ||
+                            System.Text.RegularExpressions.Regex.IsMatch(w.text, @"^[0-9]+([.,][0-9]+)?€$") ||
+                            w.text.StartsWith("€") ||
+                            (System.Text.RegularExpressions.Regex.IsMatch(w.text, @"^\d+$") && nameWords.Count > 1))
                         {
-                            foundStart = true;
-                            nameWords.Add(w.text);
+                            break;
                         }
-                        else if (foundStart)
+                        nameWords.Add(w.text);
+                    }
+                }
+                
+                if (nameWords.Count == 0) continue;
+                
+                string name = string.Join(" ", nameWords).Trim();
+                
+                // Reject names ending in a "|D<num>" TD/ID pattern or containing " - "
+                if (!System.Text.RegularExpressions.Regex.IsMatch(name, @"[|lI]D[0-9lIi]+\s*$") && !name.Contains(" - "))
+                {
+                    // Get printed duration from columns left of the Euro buy-in
+                    double euroX = row.words.First(w => w.text.StartsWith("€")).x;
+                    // Duration words are those left of the first euro word, in the same
+                    // left-to-right order.
+                    var durationWords = row.words.Where(w => w.x < euroX).ToList();
+                    
+                    // Scan durationWords for hour and minute markers
+                    int hIdx = -1;
+                    int minIdx = -1;
+                    for (int i = 0; i < durationWords.Count; i++)
+                    {
+                        var text = durationWords[i].text;
+                        // Later matches overwrite earlier ones, so hIdx and minIdx each hold
+                        // the rightmost marker among the words left of the buy-in.
+                        if (text == "h" || System.Text.RegularExpressions.Regex.IsMatch(text, @"[0-9IlOo]+h$") || System.Text.RegularExpressions.Regex.IsMatch(text, @"[0-9IlOo]+h[0-9IlOoJ]"))
                         {
-                            // After name started — stop at buy-in marker or stop words
-                            if (System.Text.RegularExpressions.Regex.IsMatch(w.text, @"^(NLH|PLO|aaoo)$", System.Text.RegularExpressions.RegexOptions.IgnoreCase) ||
-                                System.Text.RegularExpressions.Regex.IsMatch(w.text, @"^[0-9]+([.,][0-9]+)?€$") ||
-                                w.text.StartsWith("€") ||
-                                (System.Text.RegularExpressions.Regex.IsMatch(w.text, @"^\d+$") && nameWords.Count > 1))
-                            {
-                                break;
-                            }
-                            nameWords.Add(w.text);
+                            hIdx = i;
+                        }
+                        // These accept common misreads of "min", such as "mim", "nin" and
+                        // "mn", and a digit run followed by "n", e.g. "5n".
+                        if (System.Text.RegularExpressions.Regex.IsMatch(text, @"(?i)mi[nm]t?$|ni[nm]t?$|^mn$|^m[nm]$|^mint$") ||
+                            System.Text.RegularExpressions.Regex.IsMatch(text, @"^[0-9IlOo]+n[^a-zA-Z0-9]*"))
+                        {
+                            minIdx = i;
                         }
                     }
                     
-                    if (nameWords.Count == 0) continue;
-                    
-                    string name = string.Join(" ", nameWords).Trim();
-                    
-                    // Reject names ending in a "|D<num>" TD/ID pattern or containing " - "
-                    if (!System.Text.RegularExpressions.Regex.IsMatch(name, @"[|lI]D[0-9lIi]+\s*$") && !name.Contains(" - "))
-                    {
-                        // Get printed duration from columns left of the Euro buy-in
-                        double euroX = row.words.First(w => w.text.StartsWith("€")).x;
-                        // Duration words are those left of the first euro word, in the same
-                        // left-to-right order.
-                        var durationWords = row.words.Where(w => w.x < euroX).ToList();
-                        
-                        // Scan durationWords for hour and minute markers
-                        int hIdx = -1;
-                        int minIdx = -1;
-                        for (int i = 0; i < durationWords.Count; i++)
-                        {
-                            var text = durationWords[i].text;
-                            // Later matches overwrite earlier ones, so hIdx and minIdx each hold
-                            // the rightmost marker among the words left of the buy-in.
-                            if (text == "h" || System.Text.RegularExpressions.Regex.IsMatch(text, @"[0-9IlOo]+h$") || System.Text.RegularExpressions.Regex.IsMatch(text, @"[0-9IlOo]+h[0-9IlOoJ]"))
-                            {
-                                hIdx = i;
-                            }
-                            // These accept common misreads of "min", such as "mim", "nin" and
-                            // "mn", and a digit run followed by "n", e.g. "5n".
-                            if (System.Text.RegularExpressions.Regex.IsMatch(text, @"(?i)mi[nm]t?$|ni[nm]t?$|^mn$|^m[nm]$|^mint$") ||
-                                System.Text.RegularExpressions.Regex.IsMatch(text, @"^[0-9IlOo]+n[^a-zA-Z0-9]*"))
-                            {
-                                minIdx = i;
-                            }
-                        }
-                        
-                        int hours = 0;
-                        int minutes = 0;
-                        bool foundDuration = false;
+                    int hours = 0;
+                    int minutes = 0;
+                    bool foundDuration = false;
 
-                        if (hIdx >= 0)
+                    if (hIdx >= 0)
+                    {
+                        var hText = durationWords[hIdx].text;
+                        // The joined form "1h30" yields hours 1 and minutes 30. A separate
+                        // minute marker is then ignored.
+                        var combinedMatch = System.Text.RegularExpressions.Regex.Match(hText, @"([0-9IlOo]+)h([0-9IlOoJ]+)");
+                        if (combinedMatch.Success)
                         {
-                            var hText = durationWords[hIdx].text;
-                            // The joined form "1h30" yields hours 1 and minutes 30. A separate
-                            // minute marker is then ignored.
-                            var combinedMatch = System.Text.RegularExpressions.Regex.Match(hText, @"([0-9IlOo]+)h([0-9IlOoJ]+)");
-                            if (combinedMatch.Success)
+                            hours = ParseOcrInt(combinedMatch.Groups[1].Value);
+                            minutes = ParseOcrInt(combinedMatch.Groups[2].Value);
+                        }
+                        else
+                        {
+                            var hourOnlyMatch = System.Text.RegularExpressions.Regex.Match(hText, @"([0-9IlOo]+)\s*h$");
+                            if (hourOnlyMatch.Success && hourOnlyMatch.Groups[1].Value.Length > 0)
                             {
-                                hours = ParseOcrInt(combinedMatch.Groups[1].Value);
-                                minutes = ParseOcrInt(combinedMatch.Groups[2].Value);
+                                hours = ParseOcrInt(hourOnlyMatch.Groups[1].Value);
                             }
-                            else
+                            else if (hIdx > 0)
                             {
-                                var hourOnlyMatch = System.Text.RegularExpressions.Regex.Match(hText, @"([0-9IlOo]+)\s*h$");
-                                if (hourOnlyMatch.Success && hourOnlyMatch.Groups[1].Value.Length > 0)
+                                // This covers an hour split into its own column, e.g. "2" "h"
+                                // gives 2.
+                                var prev = durationWords[hIdx - 1].text;
+                                if (System.Text.RegularExpressions.Regex.IsMatch(prev, @"^[0-9IlOo]+$"))
                                 {
-                                    hours = ParseOcrInt(hourOnlyMatch.Groups[1].Value);
-                                }
-                                else if (hIdx > 0)
-                                {
-                                    // This covers an hour split into its own column, e.g. "2" "h"
-                                    // gives 2.
-                                    var prev = durationWords[hIdx - 1].text;
-                                    if (System.Text.RegularExpressions.Regex.IsMatch(prev, @"^[0-9IlOo]+$"))
-                                    {
-                                        hours = ParseOcrInt(prev);
-                                    }
-                                }
-                                
-                                // Extract minutes using helper
-                                if (minIdx >= 0)
-                                {
-                                    minutes = ExtractMinutes(durationWords, minIdx, hIdx);
-                                }
-                                else if (hIdx + 1 < durationWords.Count)
-                                {
-                                    // Without a minute marker, digits anywhere in the word after
-                                    // "h" are taken as minutes, e.g. "1h" "30" gives 30.
-                                    var next = durationWords[hIdx + 1].text;
-                                    var m = System.Text.RegularExpressions.Regex.Match(next, @"([0-9IlOo]+)");
-                                    if (m.Success)
-                                        minutes = ParseOcrInt(m.Groups[1].Value);
+                                    hours = ParseOcrInt(prev);
                                 }
                             }
                             
-                            // This turns a parsed 0 into 1 as well, so hours is at least 1 here
-                            // and foundDuration is always true on this branch.
-                            if (hours == 0) hours = 1; // "h" with no number = 1 hour
-                            foundDuration = hours > 0 || minutes > 0;
-                        }
-                        else if (minIdx >= 0)
-                        {
-                            minutes = ExtractMinutes(durationWords, minIdx, -1);
-                            foundDuration = minutes > 0;
+                            // Extract minutes using helper
+                            if (minIdx >= 0)
+                            {
+                                minutes = ExtractMinutes(durationWords, minIdx, hIdx);
+                            }
+                            else if (hIdx + 1 < durationWords.Count)
+                            {
+                                // Without a minute marker, digits anywhere in the word after
+                                // "h" are taken as minutes, e.g. "1h" "30" gives 30.
+                                var next = durationWords[hIdx + 1].text;
+                                var m = System.Text.RegularExpressions.Regex.Match(next, @"([0-9IlOo]+)");
+                                if (m.Success)
+                                    minutes = ParseOcrInt(m.Groups[1].Value);
+                            }
                         }
                         
-                        if (foundDuration)
+                        // This turns a parsed 0 into 1 as well, so hours is at least 1 here
+                        // and foundDuration is always true on this branch.
+                        if (hours == 0) hours = 1; // "h" with no number = 1 hour
+                        foundDuration = hours > 0 || minutes > 0;
+                    }
+                    else if (minIdx >= 0)
+                    {
+                        minutes = ExtractMinutes(durationWords, minIdx, -1);
+                        foundDuration = minutes > 0;
+                    }
+                    
+                    if (foundDuration)
+                    {
+                        // Example: 1h 15min gives 3600 + 900 = 4500 s.
+                        int seconds = hours * 3600 + minutes * 60;
+                        
+                        // Only keep a positive duration with a usable name
+                        if (seconds > 0 && !string.IsNullOrWhiteSpace(name) && name.Length >= 3)
                         {
-                            // Example: 1h 15min gives 3600 + 900 = 4500 s.
-                            int seconds = hours * 3600 + minutes * 60;
+                            var durationStr = string.Join(" ", durationWords.Select(w => w.text));
+                            debugLines.Add($"    -> TIMEWORDS: [{durationStr}] hIdx={hIdx} minIdx={minIdx}");
+                            debugLines.Add($"    -> TIME: {hours}h {minutes}min = {seconds}s | NAME: {name}");
                             
-                            // Only keep a positive duration with a usable name
-                            if (seconds > 0 && !string.IsNullOrWhiteSpace(name) && name.Length >= 3)
+                            // Duplicates are dropped by case-insensitive name together with
+                            // equal seconds. The same name with a different duration is kept
+                            // as a separate candidate.
+                            if (!candidates.Any(t =>
+                                t.Name.Equals(name, System.StringComparison.OrdinalIgnoreCase) &&
+                                t.Seconds == seconds))
                             {
-                                var durationStr = string.Join(" ", durationWords.Select(w => w.text));
-                                debugLines.Add($"    -> TIMEWORDS: [{durationStr}] hIdx={hIdx} minIdx={minIdx}");
-                                debugLines.Add($"    -> TIME: {hours}h {minutes}min = {seconds}s | NAME: {name}");
-                                
-                                // Duplicates are dropped by case-insensitive name together with
-                                // equal seconds. The same name with a different duration is kept
-                                // as a separate candidate.
-                                if (!candidates.Any(t =>
-                                    t.Name.Equals(name, System.StringComparison.OrdinalIgnoreCase) &&
-                                    t.Seconds == seconds))
-                                {
-                                    candidates.Add(new TimerCandidate { Name = name, Seconds = seconds });
-                                }
+                                candidates.Add(new TimerCandidate { Name = name, Seconds = seconds });
                             }
                         }
                     }
